@@ -696,12 +696,12 @@ namespace TalleTo
 			var selectedLanguageFilename = string.IsNullOrEmpty(languageFileCode) || selectedLanguageFileCode == LanguageFileCode.NotSet
 							  ? string.Empty
 							  : filenameDictionary[selectedLanguageFileCode];
-			var dateFormat = InstrumentDateFormat.EuOrOther.ToString();
-			// The US date format is sent only when the chosen language code is Use12HourFormat.
-			// Every other code gets EuOrOther.
-			if (languageFileCode == LanguageFileCode.Use12HourFormat.ToString())
+			var dateFormat = InstrumentDateFormat.German.ToString();
+			// The US date format is sent only when the chosen language code is English (001, the
+			// US code). Every other code gets the German (European) format.
+			if (languageFileCode == LanguageFileCode.English.ToString())
 			{
-				dateFormat = InstrumentDateFormat.UsaFormat.ToString();
+				dateFormat = InstrumentDateFormat.USA.ToString();
 			}
 
 			var usbPort = automatchicdata.UsbPort.ToString();

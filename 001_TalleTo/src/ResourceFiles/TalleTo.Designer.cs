@@ -285,7 +285,7 @@ namespace TalleTo.ResourceFiles {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Automatchic_TalleTo_log_{0}_{1}{2}{3}{4}{5}{6}.txt.
+        ///   Looks up a localized string similar to Open the instrument log: {0}.
         /// </summary>
         internal static string MSG_OPENLOG {
             get {
