@@ -183,10 +183,10 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			NotEnoughtMemory = 1,
 			IllegalArgument,
 			MoreOutputSpaceRequired = 3,
-			CannotOpenUSB = 101,
+			CannotOpenUSB = 0x101,
 			NoUnit,
-			CannotWriteToUnit = 201,
-			ResponseNotValid = 204
+			CannotWriteToUnit = 0x201,
+			ResponseNotValid = 0x204
 		}
 
 		/// <summary>
@@ -370,7 +370,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 				if(instConnected)
 				{
 					uint errorResult = NativeMethods.sicUSBClose(instHandle);
-					instConnected = ValidateSimpleCmdOutput(errorResult);
+					instConnected = !ValidateSimpleCmdOutput(errorResult);
 				}
 			}
 			catch(LorvenexMacInstrumentException)
