@@ -54,8 +54,9 @@ namespace CristiPotlog.Controls
 				if (wizard.HeaderImage != null)
 					g.DrawImage(wizard.HeaderImage, Width - Wizard.HeaderHeight, 0, Wizard.HeaderHeight, Wizard.HeaderHeight);
 				g.DrawString(title, wizard.HeaderTitleFont ?? Font, Brushes.Black, 10, 8);
+				int top = 12 + (int)g.MeasureString(title, wizard.HeaderTitleFont ?? Font).Height;
 				g.DrawString(description, wizard.HeaderFont ?? Font, Brushes.Black,
-					new RectangleF(20, 28, Width - Wizard.HeaderHeight - 30, Wizard.HeaderHeight - 28));
+					new RectangleF(20, top, Width - Wizard.HeaderHeight - 30, Wizard.HeaderHeight - top));
 				g.DrawLine(SystemPens.ControlDark, 0, Wizard.HeaderHeight, Width, Wizard.HeaderHeight);
 			}
 			else
