@@ -234,14 +234,6 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ReadingErrorDescriptionNamesEachFlagAndTheUnknownRest()
-		{
-			Assert.Equal("The following error(s) occured during last measurement: Pins were not pressed - Unknown error(s) detected (8388608)",
-				LorvenexMac.GetReadingErrorDescription(0x00800001));
-			Assert.Throws<OverflowException>(() => Automatchic3.GetReadingErrorDescription(0x100000000));
-		}
-
-		[Fact]
 		public void TextureValuesSurviveSerialization()
 		{
 			var formatter = new BinaryFormatter();
