@@ -163,8 +163,8 @@ namespace SolvoTor
     /// <summary>
     /// Values are passed to the native library as short, so every member must stay within short
     /// range; the leading zeros are only formatting and the values are decimal, e.g. 031 is 31.
-    /// The codes follow the international dialling codes; English (001, USA) is the language
-    /// that uses the 12-hour clock. NotSet is no language file's code: no language chosen.
+    /// The codes follow the international dialling codes (English is 001, the US code). NotSet
+    /// is no language file's code: no language chosen.
     /// </summary>
     public enum LanguageFileCode
     {

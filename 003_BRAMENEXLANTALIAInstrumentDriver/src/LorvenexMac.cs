@@ -897,7 +897,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		/// <returns>Dark Image</returns>
 		public Image GetDarkImage() {
-			return GetRawImage((byte)LorvenexMacCommands.GET_DARK_IMAGE, "GET_DARK_IMAGE");
+			return GetRawImage(LorvenexMacCommands.GET_DARK_IMAGE);
 		}
 
 		/// <summary>
@@ -905,10 +905,10 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		/// <returns>Camera image</returns>
 		public Image GetLastImage() {
-			return GetRawImage((byte)LorvenexMacCommands.GET_IMAGE_8BIT, "GET_IMAGE_8BIT");
+			return GetRawImage(LorvenexMacCommands.GET_IMAGE_8BIT);
 		}
 
-		private Image GetRawImage(byte command, string commandName) {
+		private Image GetRawImage(LorvenexMacCommands command) {
 			int length = 0;
 			// Sized for one 640x480 image with 8 bits per pixel; a longer reply is cut off at the
 			// buffer size passed to the native call.
@@ -916,7 +916,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int execTimes = 0;
 			uint result = 0;
 			byte[] buffer = new byte[2];
-			buffer[0] = command;
+			buffer[0] = (byte)command;
 			unsafe {
 				fixed (byte* fmtStrPtr = buffer) {
 					fixed (byte* lpBuffer = blobBuffer) {
@@ -930,7 +930,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			}
 
 			//Logging for protocol reliability debugging
-			System.Diagnostics.Trace.WriteLineIf(LorvenexMac.dataSwitch.Enabled, DateTime.Now.ToString() + " -- Command " + commandName + " was executed " + execTimes + " times");
+			System.Diagnostics.Trace.WriteLineIf(LorvenexMac.dataSwitch.Enabled, DateTime.Now.ToString() + " -- Command " + command + " was executed " + execTimes + " times");
 			System.Diagnostics.Trace.Flush();
 
 			// Unlike the other commands, this throws only when the result is nonzero and the reply
