@@ -1,6 +1,7 @@
 // Stand-in for WMI's System.Management, which Mono does not implement. A query reads the rows of
 // the text file named after the queried class (for example Win32_PnPSignedDriver.txt) beside the
-// program: a first line of tab-separated property names, then one tab-separated row per object.
+// program: a first line of tab-separated property names, then one tab-separated row per object
+// (lines starting with # are comments).
 // A single "WHERE Property = 'value'" filters the rows.
 using System;
 using System.Collections.Generic;
@@ -50,7 +51,7 @@ namespace System.Management
 			var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, match.Groups[1].Value + ".txt");
 			if (!File.Exists(file))
 				return result;
-			var lines = File.ReadAllLines(file);
+			var lines = Array.FindAll(File.ReadAllLines(file), line => !line.StartsWith("#"));
 			if (lines.Length == 0)
 				return result;
 			var names = lines[0].Split('\t');
