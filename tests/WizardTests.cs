@@ -53,9 +53,9 @@ namespace Tests
 			Application.DoEvents();
 		}
 
-		private string VisiblePage()
+		private static string VisiblePage(Form form)
 		{
-			return wizard.Controls.Find("wizardControl", false).Single().Controls
+			return form.Controls.Find("wizardControl", false).Single().Controls
 				.OfType<CristiPotlog.Controls.WizardPage>().Single(p => p.Visible).Name;
 		}
 
@@ -96,8 +96,7 @@ namespace Tests
 					{
 						if (form is Wizard)
 						{
-							seen.Add("wizard: " + form.Controls.Find("wizardControl", false).Single().Controls
-								.OfType<CristiPotlog.Controls.WizardPage>().Single(p => p.Visible).Name);
+							seen.Add("wizard: " + VisiblePage(form));
 							form.Close();
 						}
 						else if (form.Modal)
@@ -170,7 +169,7 @@ namespace Tests
 			wizard = new Wizard();
 			wizard.Show();
 			Application.DoEvents();
-			Assert.Equal("wizardPageHome", VisiblePage());
+			Assert.Equal("wizardPageHome", VisiblePage(wizard));
 			Click("nextButton");
 			Click("btnConnectDevices");
 		}
@@ -197,8 +196,11 @@ namespace Tests
 			Directory.CreateDirectory(languages);
 			// A file the wizard has read stays open, so existing files are left as they are.
 			for (int i = 0; i < firmwareFiles; i++)
-				if (!File.Exists(Path.Combine(firmware, "0E0001" + i + (i == 0 ? ".HEX" : ".BIN"))))
-					File.WriteAllText(Path.Combine(firmware, "0E0001" + i + (i == 0 ? ".HEX" : ".BIN")), ":020000\n  V2.05 \n");
+			{
+				var file = Path.Combine(firmware, "0E0001" + i + (i == 0 ? ".HEX" : ".BIN"));
+				if (!File.Exists(file))
+					File.WriteAllText(file, ":020000\n  V2.05 \n");
+			}
 			File.WriteAllText(Path.Combine(languages, "Deutsch.txt"), "Deutsch\n049\n");
 			File.WriteAllText(Path.Combine(languages, "English.txt"), "English\n001\n");
 		}
@@ -301,7 +303,7 @@ namespace Tests
 			Assert.Equal("instrument log", File.ReadAllText(opened));
 
 			Click("nextButton");
-			Assert.Equal("wizardFinished", VisiblePage());
+			Assert.Equal("wizardFinished", VisiblePage(wizard));
 			Click("nextButton");
 			Assert.True(wizard.IsDisposed);
 		}

@@ -158,13 +158,16 @@ namespace CristiPotlog.Controls
 		{
 			// Next on the last page finishes the wizard.
 			if (selectedIndex >= pages.Count - 1)
-			{
-				var form = FindForm();
-				if (form != null)
-					form.Close();
-				return;
-			}
-			SwitchPage(selectedIndex + 1);
+				CloseForm();
+			else
+				SwitchPage(selectedIndex + 1);
+		}
+
+		private void CloseForm()
+		{
+			var form = FindForm();
+			if (form != null)
+				form.Close();
 		}
 
 		private void SwitchPage(int newIndex)
@@ -194,11 +197,7 @@ namespace CristiPotlog.Controls
 			if (Cancel != null)
 				Cancel(this, e);
 			if (!e.Cancel)
-			{
-				var form = FindForm();
-				if (form != null)
-					form.Close();
-			}
+				CloseForm();
 		}
 
 		public class BeforeSwitchPagesEventArgs : EventArgs

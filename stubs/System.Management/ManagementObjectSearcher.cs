@@ -63,10 +63,10 @@ namespace System.Management
 				var properties = new Dictionary<string, object>();
 				for (int i = 0; i < names.Length && i < fields.Length; i++)
 					properties[names[i]] = fields[i];
-				object value;
-				if (match.Groups[2].Success && !(properties.TryGetValue(match.Groups[2].Value, out value) && (string)value == match.Groups[3].Value))
+				var obj = new ManagementBaseObject(properties);
+				if (match.Groups[2].Success && (string)obj[match.Groups[2].Value] != match.Groups[3].Value)
 					continue;
-				result.Add(new ManagementBaseObject(properties));
+				result.Add(obj);
 			}
 			return result;
 		}
