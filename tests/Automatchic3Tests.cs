@@ -112,9 +112,9 @@ namespace Tests
 		[Fact]
 		public void MeasurementErrorIsDecoded()
 		{
-			var am3 = Open("ca00 ", "e100 65");
+			var am3 = Open("ca00 ", "e100 34");
 			var error = Assert.Throws<IOException>(() => am3.Measure());
-			Assert.EndsWith("Battery Empty - Pins were not pressed", error.Message);
+			Assert.Equal("Error: Motor defect - Unit temperature too low", error.Message);
 		}
 
 		[Fact]

@@ -991,7 +991,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		{
 			// Values above uint.MaxValue throw OverflowException here.
 			uint error = Convert.ToUInt32(errorNumber);
-			StringBuilder resultString = new StringBuilder("Error: ");
+			StringBuilder resultString = new StringBuilder();
 			// Each known bit found is appended and then cleared, so whatever is left afterwards is
 			// reported as unknown.
 			CheckReadingError(ref error, MeasurementError.AmbientLightDetection, resultString,"Ambient Light Detected");
@@ -1014,6 +1014,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			CheckReadingError(ref error, MeasurementError.MotorPositionNotFound, resultString,"Motor position not found");
 			CheckReadingError(ref error, MeasurementError.PinsNotPressed, resultString,"Pins were not pressed");
 			CheckReadingError(ref error, MeasurementError.UnitNotCalibrated, resultString,"Unit not calibrated");
+			CheckReadingError(ref error, MeasurementError.UnitTempTooLow, resultString,"Unit temperature too low");
 			CheckReadingError(ref error, MeasurementError.SurfaceTemperatureTooHighLow, resultString,"Surface temperature too high");
             // The remaining value lists every unrecognised bit together as one decimal number.
             if (error != 0)
@@ -1022,6 +1023,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 					resultString.Append(" - ");
 				resultString.Append("Unknown error(s) detected (" + error + ")");
 			}
+			resultString.Insert(0, "Error: ");
 			return resultString.ToString();
 		}
 
