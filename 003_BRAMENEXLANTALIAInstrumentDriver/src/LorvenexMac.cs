@@ -311,27 +311,25 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			double[] viupsRaw = this.GetViupsRaw();
 			double[] viupsCorrected = this.GetViupsCorrected();
 
-			TextWriter writer = new StreamWriter(fileName, false);
+			using (TextWriter writer = new StreamWriter(fileName, false)) {
+				writer.WriteLine(texValues.ToString());
 
-			writer.WriteLine(texValues.ToString());
+				int i, j;
+				// The index is advanced three more times inside the format call, so each row consumes
+				// four values. The loop covers indices 0..59, which means the reply must hold at least
+				// 60 raw values.
+				for (i = 0; i < 60; i++) {
+					writer.WriteLine(String.Format("{0}\t{1}\t{2}\t{3}", viupsRaw[i],
+						viupsRaw[++i], viupsRaw[++i], viupsRaw[++i]));
+				}
 
-			int i, j;
-			// The index is advanced three more times inside the format call, so each row consumes
-			// four values. The loop covers indices 0..59, which means the reply must hold at least
-			// 60 raw values.
-			for (i = 0; i < 60; i++) {
-				writer.WriteLine(String.Format("{0}\t{1}\t{2}\t{3}", viupsRaw[i],
-					viupsRaw[++i], viupsRaw[++i], viupsRaw[++i]));
+				// Same four-per-row pattern as above, covering indices 0..55, so at least 56 corrected
+				// values are needed.
+				for (j = 0; j < 56; j++) {
+					writer.WriteLine(String.Format("{0}\t{1}\t{2}\t{3}", viupsCorrected[j],
+						viupsCorrected[++j], viupsCorrected[++j], viupsCorrected[++j]));
+				}
 			}
-
-			// Same four-per-row pattern as above, covering indices 0..55, so at least 56 corrected
-			// values are needed.
-			for (j = 0; j < 56; j++) {
-				writer.WriteLine(String.Format("{0}\t{1}\t{2}\t{3}", viupsCorrected[j],
-					viupsCorrected[++j], viupsCorrected[++j], viupsCorrected[++j]));
-			}
-
-			writer.Close();
 		}
 		/// <summary>
 		/// Returns the latest measurement camera histograms (4 per instrument).
@@ -489,8 +487,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		/// <param name="serialNumber">The instrument serial number</param>
 		public void Open(int serialNumber) {
+			uint result = 1;
 			try {
-				uint result;
 				// The open result is not checked before the info query; if the open fails,
 				// GetInstrumentInfo throws and the catch leaves the connection marked as closed.
 				result = NativeMethods.sicUSBOpen(serialNumber, ref instHandle);
@@ -506,6 +504,9 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				instrumentInfo = new LorvenexMacData(instInfo.Id, instInfo.Type, instInfo.Subtype, instInfo.SerialNR, instInfo.UsbPort);
 				instConnected = (result == 0);
 			} catch (LorvenexMacInstrumentException) {
+				// A handle that opened is closed again when the info query fails.
+				if (result == 0)
+					NativeMethods.sicUSBClose(instHandle);
 				instConnected = false;
 			}
 		}
@@ -933,9 +934,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			System.Diagnostics.Trace.WriteLineIf(LorvenexMac.dataSwitch.Enabled, DateTime.Now.ToString() + " -- Command " + command + " was executed " + execTimes + " times");
 			System.Diagnostics.Trace.Flush();
 
-			// Unlike the other commands, this throws only when the result is nonzero and the reply
-			// is empty; a partial failure with some data still produces an image.
-			if (result != 0 && length == 0)
+			if (!ValidateCmdOutput(result, length))
 				throw new LorvenexMacInstrumentException("Error during measurement: " + GetDLLErrorDescription(result, length));
 
 			return LorvenexMac.MakeImage(blobBuffer);
@@ -1581,9 +1580,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			System.Diagnostics.Trace.WriteLineIf(LorvenexMac.dataSwitch.Enabled, DateTime.Now.ToString() + " -- Command GETMACBETHREFLECTIONSPECTRUM was executed " + execTimes + " times");
 			System.Diagnostics.Trace.Flush();
 
-			// Validated differently from the LorvenexMac spectrum: a failure that still returns data
-			// slips through this check.
-			if (result != 0 && length == 0) {
+			if (!ValidateCmdOutput(result, length)) {
 				string description = GetDLLErrorDescription(result, length);
 				throw new LorvenexMacInstrumentException("Error during measurement: " + description);
 			}
