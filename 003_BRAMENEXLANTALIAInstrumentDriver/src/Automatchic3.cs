@@ -305,9 +305,9 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		private static bool ValidateSimpleCmdOutput(uint result)
 		{
 			//check for the correct lower and higher byte returned
-			short h = (short) ( result & 0xFFFF);
-			short i = (short) ((result & 0xFFFF0000) >> 16); 
-			if (h == 0 && i == 0) 
+			short lower = (short) ( result & 0xFFFF);
+			short upper = (short) ((result & 0xFFFF0000) >> 16); 
+			if (lower == 0 && upper == 0) 
 			{
 				return true;
 			}
@@ -408,35 +408,35 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
             // rather than return an empty list.
             if (ValidateCmdOutput(errorResult, retChars))
             {
-				string tre = msgout.ToString().Substring(0,retChars);
-                // CRLF is folded to BRAMENEX so that splitting on both '\t' and '\r' does not
+				string deviceList = msgout.ToString().Substring(0,retChars);
+                // CRLF is folded to CR so that splitting on both '\t' and '\r' does not
                 // yield an empty field between the two characters.
-                tre = tre.Replace("\r\n", "\r");
+                deviceList = deviceList.Replace("\r\n", "\r");
                 char[] delimiterChars = { '\t', '\r' };
-                string[] output = tre.Split(delimiterChars);
+                string[] output = deviceList.Split(delimiterChars);
 
                 var instrumentsAtPorts = new ArrayList(output.Length / 6);
-                // Each device is a record of six fields: port, type, subtype, reserved, serial and
+                // Each device is a record of six fields: port, id, type, subtype, serial and
                 // firmware. A field count that is not a multiple of six makes the indexing run
                 // past the array.
                 for (int i = 0; i < output.Length;)
 				{
                     byte port = Convert.ToByte(output[i]);
-                    string type = Convert.ToString(output[++i]).Replace("\"", "").Trim();
+                    string id = Convert.ToString(output[++i]).Replace("\"", "").Trim();
+                    byte type = Convert.ToByte(output[++i]);
                     byte subtype = Convert.ToByte(output[++i]);
-                    byte reserved = Convert.ToByte(output[++i]);
                     int serial = Convert.ToInt32(output[++i]);
                     string firmware_version = Convert.ToString(output[++i]);
                     ++i;
                     // filter instruments 
-                    if (type == "AM 3")
+                    if (id == "AM 3")
 					{
 
 						instrumentsAtPorts.Add(
 							new Automatchic3Data(
+							id,
 							type,
 							subtype,
-							reserved,
 							serial,
 							port,
 							firmware_version));
@@ -460,7 +460,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
             string response;
             int index = 0;
             int handle = instHandle;
-            byte[] tlvbuf = { 0, 0 };
+            byte[] tlvbuf = { (byte)AM3Commands.INSTRUMENT_INFO, 0 };
 
             // The reply is tab-separated: id, serial, description, type, subtype, version. Quotes
             // are stripped from each field. The port is not part of the reply and is stored as 0.
@@ -526,7 +526,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
         {
             int handle = instHandle;
             string response;
-            byte[] tlvbuf = { 26, 0 };
+            byte[] tlvbuf = { (byte)AM3Commands.CURRENT_DATETIME_STRING, 0 };
             response = ExecuteFmtCommand(handle, tlvbuf);
             // The first and last characters of the reply are dropped. A reply shorter than two
             // characters throws.
@@ -535,13 +535,13 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 
 		public string VersionInfo()
         {
-            return ExecuteFmtCommand(instHandle, new byte[]{1, 0});
+            return ExecuteFmtCommand(instHandle, new byte[]{(byte)AM3Commands.VERSIONS, 0});
 		}
 
 
 		public void Reset()
         {
-			ExecuteSimpleFmtCommand(instHandle, new byte[] { 0x13, 0 });
+			ExecuteSimpleFmtCommand(instHandle, new byte[] { (byte)AM3Commands.RESET, 0 });
 		}
 
 		public void SetSwitchOffTime(int time)
@@ -552,12 +552,12 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			else if(time < 0)
 				time = 0;
 
-			ExecuteSimpleFmtCommand(instHandle, new byte[] { 2,0, Convert.ToByte(time) });
+			ExecuteSimpleFmtCommand(instHandle, new byte[] { (byte)AM3Commands.SWITCHOFF_TIME,0, Convert.ToByte(time) });
 		}
 		
 		public void PinControl(bool enabled)
 		{
-			ExecuteSimpleFmtCommand(instHandle, new byte[] { 0x24,0, Convert.ToByte(enabled) });
+			ExecuteSimpleFmtCommand(instHandle, new byte[] { (byte)AM3Commands.PIN_CONTROL,0, Convert.ToByte(enabled) });
 		}
 
 		public byte[] UnitFlags()
@@ -566,7 +566,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			string[] output;
 			byte[] results;
 			int handle = instHandle;
-			byte[] tlvbuf = new byte[] { 12, 0 };
+			byte[] tlvbuf = new byte[] { (byte)AM3Commands.UNIT_FLAGS, 0 };
 			response = ExecuteFmtCommand(handle, tlvbuf);
 			char[] delimiterChars = { '\t' };
 			output = response.Split(delimiterChars);
@@ -585,7 +585,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		{
 			int handle = instHandle;
 			string response;
-			byte[] tlvbuf = new byte[] { 37, 0 };
+			byte[] tlvbuf = new byte[] { (byte)AM3Commands.PIN_CHECK, 0 };
 			response = ExecuteFmtCommand(handle, tlvbuf);
 			return Convert.ToBoolean(Convert.ToByte(response));
 		}
@@ -617,7 +617,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			int handle = instHandle;
 			string response;
 			string[] output;
-			byte[] tlvbuf =new byte[] { 3, 0 };
+			byte[] tlvbuf =new byte[] { (byte)AM3Commands.CALIBRATION_STATUS, 0 };
 			response = ExecuteFmtCommand(handle, tlvbuf);
 
 			char[] delimiterChars = { '\t' };
@@ -634,7 +634,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 			int handle = instHandle;
 			string response;
 			string[] output;
-			byte[] tlvbuf =new byte[] { 3, 0 };
+			byte[] tlvbuf =new byte[] { (byte)AM3Commands.CALIBRATION_STATUS, 0 };
 			response = ExecuteFmtCommand(handle, tlvbuf);
 
 			char[] delimiterChars = { '\t' };
@@ -654,7 +654,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 				int handle = instHandle;
 				string response;
 				string[] output;
-				byte[] tlvbuf =new byte[] { 0xF7, 0 };
+				byte[] tlvbuf =new byte[] { (byte)AM3Commands.GET_COLOR_CALIBRATION_DATE, 0 };
 				response = ExecuteFmtCommand(handle, tlvbuf);
 
 				char[] delimiterChars = { '\t' };
@@ -683,7 +683,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		public void MeasureTemperatureSurface()
 		{
 			// This is a single byte, not the two-byte code form used by the other commands.
-			ExecuteSimpleFmtCommand(instHandle,new byte[]{0x31});
+			ExecuteSimpleFmtCommand(instHandle,new byte[]{(byte)AM3Commands.MEASURE_TEMPERATURE_SURFACE});
 		}
         /// <summary>
         /// Gets surface temperature
@@ -704,7 +704,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		{
 			// The error check must follow the measurement. A nonzero error word raises IOException
 			// with the decoded flags.
-			ExecuteSimpleFmtCommand(instHandle, new byte[]{ 0xCA, 0 });
+			ExecuteSimpleFmtCommand(instHandle, new byte[]{ (byte)AM3Commands.MEASURE, 0 });
 			CheckLastSpectroMeasurementError();
 		}
 
@@ -724,7 +724,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver
 		{
 			int iRetChars=0;
             uint iErr = 0;
-			byte[] tlvbuf = new byte[]{0xF5, 0};
+			byte[] tlvbuf = new byte[]{(byte)AM3Commands.GET_SPECTRUM, 0};
 			StringBuilder msgout = new StringBuilder(USB_MAXRES);
             int retryCounter = 0;
             // This repeats the retry rule of ExecuteFmtCommand up to 50 times: it stops on the
