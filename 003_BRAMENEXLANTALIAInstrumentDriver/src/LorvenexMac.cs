@@ -669,7 +669,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string exposureTime;
 			byte[] buffer = new byte[3];
 			buffer[0] = 104;
-			buffer[2] = Convert.ToByte((byte)geometry);
+			buffer[2] = (byte)geometry;
 			exposureTime = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			return Convert.ToInt32(exposureTime);
@@ -697,7 +697,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string darkValue;
 			byte[] buffer = new byte[3];
 			buffer[0] = 102;
-			buffer[2] = Convert.ToByte((byte)geometry);
+			buffer[2] = (byte)geometry;
 			darkValue = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			// because the Conversion to double uses local-setting decimal precision
@@ -717,16 +717,15 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			byte[] buffer = new byte[4];
 			buffer[0] = 57;
 			buffer[1] = 1;
-			buffer[2] = Convert.ToByte((byte)geo);
+			buffer[2] = (byte)geo;
 			// The first command is sent with a trailing zero byte here but with 1 in the other
 			// exposure methods; the exposure value is written only after it.
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
-			instrumentHandle = instHandle;
 			byte[] buffer2 = new byte[5];
 			buffer2[0] = 63;
 			buffer2[1] = 1;
-			buffer2[2] = Convert.ToByte((byte)geo);
+			buffer2[2] = (byte)geo;
 			// Exposure time is sent as a 16-bit little-endian value. Example: 4599 gives low byte
 			// 247 and high byte 17. Negative values make Convert.ToByte throw OverflowException.
 			buffer2[3] = Convert.ToByte(exposureTime % 256);
@@ -741,17 +740,16 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[] { 57, 1, 0, 1 };
-			buffer[2] = Convert.ToByte((byte)geo);
+			buffer[2] = (byte)geo;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
-			instrumentHandle = instHandle;
 			byte[] buffer2 = new byte[5];
 			buffer2[0] = 63;
 			buffer2[1] = 1;
-			buffer2[2] = Convert.ToByte((byte)geo);
+			buffer2[2] = (byte)geo;
 			// Low byte 248 and high byte 1 give an exposure value of 504 (1*256 + 248).
-			buffer2[3] = Convert.ToByte(248);
-			buffer2[4] = Convert.ToByte(1);
+			buffer2[3] = 248;
+			buffer2[4] = 1;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 		}
 
@@ -762,18 +760,17 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[] { 57, 1, 0, 1 };
-			buffer[2] = Convert.ToByte((byte)geo);
+			buffer[2] = (byte)geo;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
-			instrumentHandle = instHandle;
 			byte[] buffer2 = new byte[5];
 			buffer2[0] = 63;
 			buffer2[1] = 1;
-			buffer2[2] = Convert.ToByte((byte)geo);
+			buffer2[2] = (byte)geo;
 			// Low byte 247 and high byte 17 give 4599, the same limit that FixedExposure clamps
 			// to.
-			buffer2[3] = Convert.ToByte(247);
-			buffer2[4] = Convert.ToByte(17);
+			buffer2[3] = 247;
+			buffer2[4] = 17;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 		}
 
@@ -783,14 +780,13 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void LimitExposure(CameraGeometry geo, int exposureTime) {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[] { 57, 1, 0, 1 };
-			buffer[2] = Convert.ToByte((byte)geo);
+			buffer[2] = (byte)geo;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
-			instrumentHandle = instHandle;
 			byte[] buffer2 = new byte[5];
 			buffer2[0] = 63;
 			buffer2[1] = 1;
-			buffer2[2] = Convert.ToByte((byte)geo);
+			buffer2[2] = (byte)geo;
 			// Values of 65536 or more make the high byte overflow, and Convert.ToByte throws
 			// OverflowException.
 			buffer2[3] = Convert.ToByte(exposureTime % 256);
@@ -848,7 +844,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string imgHist;
 			byte[] buffer = new byte[3];
 			buffer[0] = 105;
-			buffer[2] = Convert.ToByte((byte)geo);
+			buffer[2] = (byte)geo;
 			imgHist = ExecuteFmtCommand(instrumentHandle, buffer);
 			// Always 1024 bins; a reply with fewer fields throws IndexOutOfRangeException, and
 			// extra fields are ignored.
@@ -971,11 +967,9 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		/// <param name="geometry">The camera geometry</param>
 		public void TakePicture(CameraGeometry geometry) {
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[3];
-			_taskBuffer[0] = 100;
-			_taskBuffer[2] = Convert.ToByte((byte)geometry);
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[3];
+			taskBuffer[0] = 100;
+			taskBuffer[2] = (byte)geometry;
 			ExecuteSimpleFmtCommand(instHandle, taskBuffer);
 			// Action commands report failures only through the error query, so the error is read
 			// right after the command is sent.
@@ -986,10 +980,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// Takes one image for each camera geometry.
 		/// </summary>
 		public void TakeAllPictures() {
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 106;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 106;
 			ExecuteSimpleFmtCommand(instHandle, taskBuffer);
 			this.CheckLastCameraMeasurementError();
 		}
@@ -1007,7 +999,6 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			// results from an earlier calculation.
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 
-			instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
 			buffer[0] = 131;
 			textureValues = ExecuteFmtCommand(instrumentHandle, buffer);
@@ -1036,7 +1027,6 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 
-			instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
 			buffer[0] = 167;
 			textureValues = ExecuteFmtCommand(instrumentHandle, buffer);
@@ -1084,10 +1074,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public double[] GetViupsRaw() {
 			int instrumentHandle = instHandle;
 			string viupsRaw;
-			byte[] buffer;
-			byte[] _buffer = new byte[2];
-			_buffer[0] = 151;
-			buffer = _buffer;
+			byte[] buffer = new byte[2];
+			buffer[0] = 151;
 			viupsRaw = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] viupsRawValues = viupsRaw.Split('\t');
 			double[] viupsRawValuesComputed = new double[viupsRawValues.Length];
@@ -1100,10 +1088,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public double[] GetViupsCorrected() {
 			int instrumentHandle = instHandle;
 			string viupsCorrected;
-			byte[] buffer;
-			byte[] _buffer = new byte[2];
-			_buffer[0] = 158;
-			buffer = _buffer;
+			byte[] buffer = new byte[2];
+			buffer[0] = 158;
 			viupsCorrected = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] viupsCorrectedValues = viupsCorrected.Split('\t');
 			double[] viupsCorrectedValuesComputed = new double[viupsCorrectedValues.Length];
@@ -1141,10 +1127,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public byte[] UnitFlags() {
 			int instrumentHandle = instHandle;
 			string unitFlagsValue;
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 12;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 12;
 			unitFlagsValue = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			string[] unitFlagsValueSplitted = unitFlagsValue.Split('\t');
 			byte[] unitFlagsValueComputed = new byte[unitFlagsValueSplitted.Length];
@@ -1227,7 +1211,6 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			if (result == DialogResult.Cancel)
 				return;
 
-			instrumentHandle = instHandle;
 			buffer = new byte[2];
 			buffer[0] = 228;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
@@ -1270,10 +1253,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
-			byte[] buffer;
-			byte[] _buffer = new byte[2];
-			_buffer[0] = 3;
-			buffer = _buffer;
+			byte[] buffer = new byte[2];
+			buffer[0] = 3;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			// Status fields in order are camera, black, white and pins; any field other than "0"
@@ -1318,10 +1299,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
-			byte[] buffer;
-			byte[] _buffer = new byte[2];
-			_buffer[0] = 3;
-			buffer = _buffer;
+			byte[] buffer = new byte[2];
+			buffer[0] = 3;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			bool[] calibrationStatusComputed = new bool[calibrationStatusSplitted.Length];
@@ -1333,10 +1312,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public DateTime GetColorCalibrationDate() {
 			int instrumentHandle = instHandle;
 			string colorCalibDate;
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 247;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 247;
 			colorCalibDate = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			return LorvenexMac.ConvertLorvenexMacDateFormat(colorCalibDate);
 		}
@@ -1355,10 +1332,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public DateTime GetCameraCalibrationDate() {
 			int instrumentHandle = instHandle;
 			string cameraCalibDate;
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 118;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 118;
 			cameraCalibDate = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			return LorvenexMac.ConvertLorvenexMacDateFormat(cameraCalibDate);
 		}
@@ -1381,7 +1356,6 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				return;
 			}
 
-			instrumentHandle = instHandle;
 			byte[] errType = new byte[2];
 			errType[0] = 225;
 			errors = ExecuteFmtCommand(instrumentHandle, errType);
@@ -1438,13 +1412,12 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			byte[] buffer = new byte[2];
 			buffer[0] = 250;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
-			instrumentHandle = instHandle;
 			byte[] colorStateRequest = new byte[3];
 			colorStateRequest[0] = 3;
 			colorStateRequest[1] = 1;
 			cyanTile = ExecuteFmtCommand(instrumentHandle, colorStateRequest);
 			// The reply must be a single numeric byte; zero means false.
-			return Convert.ToBoolean(Convert.ToByte((cyanTile)));
+			return Convert.ToBoolean(Convert.ToByte(cyanTile));
 		}
 
 		public ReflectionMeasurement GetReflectionSpectrum(MeasurementType type) {
@@ -1673,10 +1646,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string colorState;
 			string[] colorStateValueSplitted;
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 233;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 233;
 			colorState = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			colorStateValueSplitted = colorState.Split('\t');
 			double[] colorStateValueComputed = new double[26];
@@ -1726,11 +1697,9 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		}
 		public void DeleteWorklistItems() {
 			int instrumentHandle = instHandle;
-			byte[] taskBuffer;
-			byte[] _taskBuffer = new byte[2];
-			_taskBuffer[0] = 14;
-			_taskBuffer[1] = 21;
-			taskBuffer = _taskBuffer;
+			byte[] taskBuffer = new byte[2];
+			taskBuffer[0] = 14;
+			taskBuffer[1] = 21;
 			ExecuteSimpleFmtCommand(instrumentHandle, taskBuffer);
 		}
 
@@ -1822,8 +1791,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			}
 			builder.Append(" byte[]: ");
 			for (int i = 0; i < command.Length; i++) {
-				byte x = command[i];
-				builder.Append(x.ToString()).Append(",");
+				builder.Append(command[i].ToString()).Append(",");
 			} 
 			System.Diagnostics.Trace.WriteLineIf(LorvenexMac.dataSwitch.Enabled, DateTime.Now.ToString() + " -- command " + builder.ToString().TrimEnd(',') + " was executed " + execTimes + " times");
 			System.Diagnostics.Trace.Flush();
@@ -1842,10 +1810,8 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		private bool CameraMeasurementAvailable() {
 			int instrumentHandle = instHandle;
 			string measurementAvailable;
-			byte[] buffer;
-			byte[] _buffer = new byte[2];
-			_buffer[0] = 123;
-			buffer = _buffer;
+			byte[] buffer = new byte[2];
+			buffer[0] = 123;
 			measurementAvailable = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			// The reply must be a single numeric byte; zero means no new camera data.
