@@ -641,7 +641,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string dateValue;
 			byte[] buffer = new byte[2];
-			buffer[0] = 26;
+			buffer[0] = (byte)LorvenexMacCommands.CURRENT_DATETIME;
 			dateValue = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			//Year
@@ -668,7 +668,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string exposureTime;
 			byte[] buffer = new byte[3];
-			buffer[0] = 104;
+			buffer[0] = (byte)LorvenexMacCommands.EXPOSURE_TIME;
 			buffer[2] = (byte)geometry;
 			exposureTime = ExecuteFmtCommand(instrumentHandle, buffer);
 
@@ -696,7 +696,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string darkValue;
 			byte[] buffer = new byte[3];
-			buffer[0] = 102;
+			buffer[0] = (byte)LorvenexMacCommands.DARK_VALUE;
 			buffer[2] = (byte)geometry;
 			darkValue = ExecuteFmtCommand(instrumentHandle, buffer);
 
@@ -800,7 +800,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public string VersionInfo() {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 1;
+			buffer[0] = (byte)LorvenexMacCommands.VERSIONS;
 			return ExecuteFmtCommand(instrumentHandle, buffer);
 		}
 
@@ -810,7 +810,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void Reset() {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 19;
+			buffer[0] = (byte)LorvenexMacCommands.RESET;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
 
@@ -828,7 +828,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[3];
-			buffer[0] = 2;
+			buffer[0] = (byte)LorvenexMacCommands.SWITCHOFF_TIME;
 			buffer[2] = Convert.ToByte(time);
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
@@ -843,7 +843,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string imgHist;
 			byte[] buffer = new byte[3];
-			buffer[0] = 105;
+			buffer[0] = (byte)LorvenexMacCommands.GET_IMAGE_HIST;
 			buffer[2] = (byte)geo;
 			imgHist = ExecuteFmtCommand(instrumentHandle, buffer);
 			// Always 1024 bins; a reply with fewer fields throws IndexOutOfRangeException, and
@@ -864,7 +864,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string textureConstants;
 			byte[] buffer = new byte[2];
-			buffer[0] = 135;
+			buffer[0] = (byte)LorvenexMacCommands.TEXTURE_CONSTANTS;
 			textureConstants = ExecuteFmtCommand(instrumentHandle, buffer);
 			// Exactly the first 20 constants are parsed.
 			double[] textureConstantsComputed = new double[20];
@@ -968,7 +968,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// <param name="geometry">The camera geometry</param>
 		public void TakePicture(CameraGeometry geometry) {
 			byte[] taskBuffer = new byte[3];
-			taskBuffer[0] = 100;
+			taskBuffer[0] = (byte)LorvenexMacCommands.TAKE_IMAGE;
 			taskBuffer[2] = (byte)geometry;
 			ExecuteSimpleFmtCommand(instHandle, taskBuffer);
 			// Action commands report failures only through the error query, so the error is read
@@ -981,7 +981,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		public void TakeAllPictures() {
 			byte[] taskBuffer = new byte[2];
-			taskBuffer[0] = 106;
+			taskBuffer[0] = (byte)LorvenexMacCommands.TAKE_ALL_IMAGES;
 			ExecuteSimpleFmtCommand(instHandle, taskBuffer);
 			this.CheckLastCameraMeasurementError();
 		}
@@ -993,14 +993,14 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string textureValues;
 			byte[] buffer2 = new byte[2];
-			buffer2[0] = 169;
+			buffer2[0] = (byte)LorvenexMacCommands.CALC_TEXTURE;
 
 			// The texture calculation must run before the values are read, or the read returns
 			// results from an earlier calculation.
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 
 			byte[] buffer = new byte[2];
-			buffer[0] = 131;
+			buffer[0] = (byte)LorvenexMacCommands.GET_TEXTURE_VALUES_AKZO;
 			textureValues = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] textureValuesSplitted = textureValues.Split('\t');
 			double[] textureValuesComputed = new double[textureValuesSplitted.Length];
@@ -1023,12 +1023,12 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string textureValues;
 			byte[] buffer2 = new byte[2];
-			buffer2[0] = 169;
+			buffer2[0] = (byte)LorvenexMacCommands.CALC_TEXTURE;
 
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer2);
 
 			byte[] buffer = new byte[2];
-			buffer[0] = 167;
+			buffer[0] = (byte)LorvenexMacCommands.GET_TEXTURE_VALUES_OEM;
 			textureValues = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] textureValuesSplitted = textureValues.Split('\t');
 			double[] textureValuesComputed = new double[textureValuesSplitted.Length];
@@ -1048,7 +1048,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string cameraFlags;
 			byte[] buffer2 = new byte[2];
-			buffer2[0] = 109;
+			buffer2[0] = (byte)LorvenexMacCommands.GET_CAMERA_FLAGS;
 
 			cameraFlags = ExecuteFmtCommand(instrumentHandle, buffer2);
 			string[] cameraFlagsSplitted = cameraFlags.Split('\t');
@@ -1066,7 +1066,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void SetCameraAngle75(bool enabled) {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[3];
-			buffer[0] = 103;
+			buffer[0] = (byte)LorvenexMacCommands.CAMERA_ANGLE_75;
 			buffer[2] = Convert.ToByte(enabled);
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
@@ -1075,7 +1075,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string viupsRaw;
 			byte[] buffer = new byte[2];
-			buffer[0] = 151;
+			buffer[0] = (byte)LorvenexMacCommands.VIUPS_RAW;
 			viupsRaw = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] viupsRawValues = viupsRaw.Split('\t');
 			double[] viupsRawValuesComputed = new double[viupsRawValues.Length];
@@ -1089,7 +1089,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string viupsCorrected;
 			byte[] buffer = new byte[2];
-			buffer[0] = 158;
+			buffer[0] = (byte)LorvenexMacCommands.VIUPS_COR;
 			viupsCorrected = ExecuteFmtCommand(instrumentHandle, buffer);
 			string[] viupsCorrectedValues = viupsCorrected.Split('\t');
 			double[] viupsCorrectedValuesComputed = new double[viupsCorrectedValues.Length];
@@ -1103,7 +1103,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void MacBethMode(bool enabled) {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[3];
-			buffer[0] = 243;
+			buffer[0] = (byte)LorvenexMacCommands.MACBETH_MODE;
 			buffer[2] = Convert.ToByte(enabled);
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
@@ -1115,7 +1115,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void PinControl(bool enabled) {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[3];
-			buffer[0] = 36;
+			buffer[0] = (byte)LorvenexMacCommands.PIN_CONTROL;
 			buffer[2] = Convert.ToByte(enabled);
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
@@ -1128,7 +1128,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string unitFlagsValue;
 			byte[] taskBuffer = new byte[2];
-			taskBuffer[0] = 12;
+			taskBuffer[0] = (byte)LorvenexMacCommands.UNIT_FLAGS;
 			unitFlagsValue = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			string[] unitFlagsValueSplitted = unitFlagsValue.Split('\t');
 			byte[] unitFlagsValueComputed = new byte[unitFlagsValueSplitted.Length];
@@ -1144,7 +1144,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string isPinsUp;
 			byte[] buffer = new byte[2];
-			buffer[0] = 37;
+			buffer[0] = (byte)LorvenexMacCommands.PIN_CHECK;
 			isPinsUp = ExecuteFmtCommand(instrumentHandle, buffer);
 			// Nonzero means true; the reply must be one numeric byte.
 			return Convert.ToBoolean(Convert.ToByte(isPinsUp));
@@ -1162,7 +1162,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				return;
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 34;
+			buffer[0] = (byte)LorvenexMacCommands.PIN_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
 
@@ -1177,7 +1177,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 108;
+			buffer[0] = (byte)LorvenexMacCommands.CAMERA_WHITE_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 			// Fixed wait for the camera calibration to finish before asking whether new data is
 			// available.
@@ -1198,7 +1198,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 227;
+			buffer[0] = (byte)LorvenexMacCommands.COLOR_BLACK_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 			if (!this.ColorMeasurementAvailable())
 				throw new IOException("Black calibration error, no new measurement data available");
@@ -1212,7 +1212,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				return;
 
 			buffer = new byte[2];
-			buffer[0] = 228;
+			buffer[0] = (byte)LorvenexMacCommands.COLOR_WHITE_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 			if (!this.ColorMeasurementAvailable())
 				throw new IOException("White calibration error, no new measurement data available");
@@ -1230,7 +1230,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 228;
+			buffer[0] = (byte)LorvenexMacCommands.COLOR_WHITE_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
 
@@ -1245,7 +1245,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 227;
+			buffer[0] = (byte)LorvenexMacCommands.COLOR_BLACK_CALIBRATION;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 		}
 
@@ -1254,7 +1254,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 3;
+			buffer[0] = (byte)LorvenexMacCommands.CALIBRATION_STATUS;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			// Status fields in order are camera, black, white and pins; any field other than "0"
@@ -1267,7 +1267,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 3;
+			buffer[0] = (byte)LorvenexMacCommands.CALIBRATION_STATUS;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			return calibrationStatusSplitted[1] == "0" ? false : true;
@@ -1278,7 +1278,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 3;
+			buffer[0] = (byte)LorvenexMacCommands.CALIBRATION_STATUS;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			return calibrationStatusSplitted[2] == "0" ? false : true;
@@ -1289,7 +1289,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 3;
+			buffer[0] = (byte)LorvenexMacCommands.CALIBRATION_STATUS;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			return calibrationStatusSplitted[3] == "0" ? false : true;
@@ -1300,7 +1300,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string calibrationStatus;
 			string[] calibrationStatusSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 3;
+			buffer[0] = (byte)LorvenexMacCommands.CALIBRATION_STATUS;
 			calibrationStatus = ExecuteFmtCommand(instrumentHandle, buffer);
 			calibrationStatusSplitted = calibrationStatus.Split('\t');
 			bool[] calibrationStatusComputed = new bool[calibrationStatusSplitted.Length];
@@ -1313,7 +1313,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string colorCalibDate;
 			byte[] taskBuffer = new byte[2];
-			taskBuffer[0] = 247;
+			taskBuffer[0] = (byte)LorvenexMacCommands.GET_COLOR_CALIBRATION_DATE;
 			colorCalibDate = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			return LorvenexMac.ConvertLorvenexMacDateFormat(colorCalibDate);
 		}
@@ -1333,7 +1333,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string cameraCalibDate;
 			byte[] taskBuffer = new byte[2];
-			taskBuffer[0] = 118;
+			taskBuffer[0] = (byte)LorvenexMacCommands.GET_CAMERA_CALIBRATION_DATE;
 			cameraCalibDate = ExecuteFmtCommand(instrumentHandle, taskBuffer);
 			return LorvenexMac.ConvertLorvenexMacDateFormat(cameraCalibDate);
 		}
@@ -1346,7 +1346,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string errors;
 			byte[] buffer = new byte[2];
-			buffer[0] = 202;
+			buffer[0] = (byte)LorvenexMacCommands.MEASURE;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
 			// A finished measurement is checked for spectro errors. If no measurement ever
@@ -1357,7 +1357,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			}
 
 			byte[] errType = new byte[2];
-			errType[0] = 225;
+			errType[0] = (byte)LorvenexMacCommands.CHECK_SPECTRO_ERROR;
 			errors = ExecuteFmtCommand(instrumentHandle, errType);
 
 			if (Convert.ToUInt32(errors) != 0)
@@ -1371,7 +1371,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		public void MeasureColorAndTexture() {
 			int instrumentHandle = instHandle;
 			byte[] buffer = new byte[2];
-			buffer[0] = 163;
+			buffer[0] = (byte)LorvenexMacCommands.MEASURE_COLOR_TEXTURE;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 
 			// Camera errors are checked only after the spectro check passes, because the spectro
@@ -1389,7 +1389,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string measurementError;
 			byte[] errtype = new byte[2];
-			errtype[0] = 225;
+			errtype[0] = (byte)LorvenexMacCommands.CHECK_SPECTRO_ERROR;
 			measurementError = ExecuteFmtCommand(instrumentHandle, errtype);
 			if (Convert.ToUInt32(measurementError) != 0)
 				throw new IOException(LorvenexMac.GetReadingErrorDescription(Convert.ToUInt32(measurementError)));
@@ -1399,7 +1399,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string measurementError;
 			byte[] buffer = new byte[2];
-			buffer[0] = 124;
+			buffer[0] = (byte)LorvenexMacCommands.CHECK_CAMERA_ERROR;
 			measurementError = ExecuteFmtCommand(instrumentHandle, buffer);
 			if (Convert.ToUInt32(measurementError) != 0)
 				throw new IOException(LorvenexMac.GetReadingErrorDescription(Convert.ToUInt32(measurementError)));
@@ -1410,7 +1410,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string cyanTile;
 			byte[] buffer = new byte[2];
-			buffer[0] = 250;
+			buffer[0] = (byte)LorvenexMacCommands.MEASURE_CYAN_TILE;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
 			byte[] colorStateRequest = new byte[3];
 			colorStateRequest[0] = 3;
@@ -1441,7 +1441,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int length = 0;
 			uint result = 0;
 
-			byte[] command = new byte[] { 235, 0 };
+			byte[] command = new byte[] { (byte)LorvenexMacCommands.GET_SPECTRUM, 0 };
 
 			StringBuilder sb = new StringBuilder(USB_MAXRES);
 			int execTimes = 0;
@@ -1532,7 +1532,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		private ReflectionMeasurement GetReflectionSpectrumMacBeth() {
 			int length = 0;
 			uint result = 0;
-			byte[] command = new byte[] { 245, 0 };
+			byte[] command = new byte[] { (byte)LorvenexMacCommands.GET_MACBETH_SPECTRUM, 0 };
 			StringBuilder sb = new StringBuilder(USB_MAXRES);
 
 			int execTimes = 0;
@@ -1623,7 +1623,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			string colorState;
 			string[] colorStateValueSplitted;
 			byte[] buffer = new byte[2];
-			buffer[0] = 214;
+			buffer[0] = (byte)LorvenexMacCommands.GET_VOLTAGES;
 			colorState = ExecuteFmtCommand(instrumentHandle, buffer);
 			colorStateValueSplitted = colorState.Split('\t');
 
@@ -1670,7 +1670,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string temperatureInstrument;
 			byte[] buffer = new byte[2];
-			buffer[0] = 13;
+			buffer[0] = (byte)LorvenexMacCommands.TEMPERATURE_UNIT;
 			temperatureInstrument = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			return Convert.ToDouble(temperatureInstrument, CultureInfo.InvariantCulture);
@@ -1811,7 +1811,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int instrumentHandle = instHandle;
 			string measurementAvailable;
 			byte[] buffer = new byte[2];
-			buffer[0] = 123;
+			buffer[0] = (byte)LorvenexMacCommands.CAMERA_MEASUREMENT_STATUS;
 			measurementAvailable = ExecuteFmtCommand(instrumentHandle, buffer);
 
 			// The reply must be a single numeric byte; zero means no new camera data.
@@ -1832,7 +1832,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				int instrumentHandle = instHandle;
 				string measurementDone;
 				byte[] buffer = new byte[2];
-				buffer[0] = 254;
+				buffer[0] = (byte)LorvenexMacCommands.COLOR_STATE;
 				measurementDone = ExecuteFmtCommand(instrumentHandle, buffer);
 				// The reply must be a single byte value; a non-numeric or multi-field reply makes
 				// Convert.ToByte throw FormatException.
