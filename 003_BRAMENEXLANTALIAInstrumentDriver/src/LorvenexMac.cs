@@ -564,25 +564,25 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			// exception below, not in an empty array; only a zero-length array from filtering,
 			// checked by OpenPort, means no instrument.
 			if (ValidateCmdOutput(result, length)) {
-				string catalogNr;
-				catalogNr = sb.ToString().Substring(0, length);
-				// CRLF is reduced to a single BRAMENEX so each record boundary becomes one
+				string deviceList;
+				deviceList = sb.ToString().Substring(0, length);
+				// CRLF is reduced to a single CR so each record boundary becomes one
 				// separator for the split below.
-				catalogNr = catalogNr.Replace("\r\n", "\r");
-				string[] strTemp = catalogNr.Split(new char[] { '\t', '\r' });
-				ArrayList instruments = new ArrayList(strTemp.Length / 6);
+				deviceList = deviceList.Replace("\r\n", "\r");
+				string[] deviceFields = deviceList.Split(new char[] { '\t', '\r' });
+				ArrayList instruments = new ArrayList(deviceFields.Length / 6);
 
 				// Each record uses 7 fields after the split: port, id, type, subtype, serial and
 				// two ignored fields, plus the boundary that i += 2 skips. A trailing separator
 				// makes the last field empty, and Convert.ToByte then throws.
-				for (int i = 0; i < strTemp.Length; ) {
+				for (int i = 0; i < deviceFields.Length; ) {
 					// The port field can start with a stray LF left from the record before, so it
 					// is trimmed off.
-					byte usbPortNumber = Convert.ToByte(strTemp[i].Trim('\n'));
-					string id = Convert.ToString(strTemp[++i]).Replace("\"", "").Trim();
-					byte type = Convert.ToByte(strTemp[++i]);
-					byte subtype = Convert.ToByte(strTemp[++i]);
-					int serialNr = Convert.ToInt32(strTemp[++i]);
+					byte usbPortNumber = Convert.ToByte(deviceFields[i].Trim('\n'));
+					string id = Convert.ToString(deviceFields[++i]).Replace("\"", "").Trim();
+					byte type = Convert.ToByte(deviceFields[++i]);
+					byte subtype = Convert.ToByte(deviceFields[++i]);
+					int serialNr = Convert.ToInt32(deviceFields[++i]);
 					i += 2;
 					// Only devices that report this id are kept; other instruments on the bus are
 					// skipped.
@@ -868,10 +868,10 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			textureConstants = ExecuteFmtCommand(instrumentHandle, buffer);
 			// Exactly the first 20 constants are parsed.
 			double[] textureConstantsComputed = new double[20];
-			string[] imgHistValues = textureConstants.Split('\t');
+			string[] textureConstantValues = textureConstants.Split('\t');
 
 			for (int i = 0; i < textureConstantsComputed.Length; i++)
-				textureConstantsComputed[i] = Convert.ToDouble(imgHistValues[i], CultureInfo.InvariantCulture);
+				textureConstantsComputed[i] = Convert.ToDouble(textureConstantValues[i], CultureInfo.InvariantCulture);
 
 			return textureConstantsComputed;
 		}
@@ -1412,10 +1412,10 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			byte[] buffer = new byte[2];
 			buffer[0] = (byte)LorvenexMacCommands.MEASURE_CYAN_TILE;
 			ExecuteSimpleFmtCommand(instrumentHandle, buffer);
-			byte[] colorStateRequest = new byte[3];
-			colorStateRequest[0] = 3;
-			colorStateRequest[1] = 1;
-			cyanTile = ExecuteFmtCommand(instrumentHandle, colorStateRequest);
+			byte[] cyanTileRequest = new byte[3];
+			cyanTileRequest[0] = 3;
+			cyanTileRequest[1] = 1;
+			cyanTile = ExecuteFmtCommand(instrumentHandle, cyanTileRequest);
 			// The reply must be a single numeric byte; zero means false.
 			return Convert.ToBoolean(Convert.ToByte(cyanTile));
 		}
@@ -1620,12 +1620,12 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		/// </summary>
 		public double[][] GetVoltages() {
 			int instrumentHandle = instHandle;
-			string colorState;
-			string[] colorStateValueSplitted;
+			string voltages;
+			string[] voltageValues;
 			byte[] buffer = new byte[2];
 			buffer[0] = (byte)LorvenexMacCommands.GET_VOLTAGES;
-			colorState = ExecuteFmtCommand(instrumentHandle, buffer);
-			colorStateValueSplitted = colorState.Split('\t');
+			voltages = ExecuteFmtCommand(instrumentHandle, buffer);
+			voltageValues = voltages.Split('\t');
 
 			// Expects 8 groups of 26 values, 208 fields in total; a shorter reply throws
 			// IndexOutOfRangeException.
@@ -1634,7 +1634,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			for (int j = 0; j < 8; j++) {
 				retVal[j] = new double[26];
 				for (int i = 0; i < 26; ) {
-					retVal[j][i] = Convert.ToDouble(colorStateValueSplitted[z], CultureInfo.InvariantCulture);
+					retVal[j][i] = Convert.ToDouble(voltageValues[z], CultureInfo.InvariantCulture);
 					i++;
 					z++;
 				}
@@ -1644,17 +1644,17 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 
 		public double[] GetAnodeVoltages() {
 			int instrumentHandle = instHandle;
-			string colorState;
-			string[] colorStateValueSplitted;
+			string anodeVoltages;
+			string[] anodeVoltageValues;
 			byte[] taskBuffer = new byte[2];
 			taskBuffer[0] = 233;
-			colorState = ExecuteFmtCommand(instrumentHandle, taskBuffer);
-			colorStateValueSplitted = colorState.Split('\t');
-			double[] colorStateValueComputed = new double[26];
+			anodeVoltages = ExecuteFmtCommand(instrumentHandle, taskBuffer);
+			anodeVoltageValues = anodeVoltages.Split('\t');
+			double[] anodeVoltagesComputed = new double[26];
 
 			for (int i = 0; i < 26; i++)
-				colorStateValueComputed[i] = Convert.ToDouble(colorStateValueSplitted[i], CultureInfo.InvariantCulture);
-			return colorStateValueComputed;
+				anodeVoltagesComputed[i] = Convert.ToDouble(anodeVoltageValues[i], CultureInfo.InvariantCulture);
+			return anodeVoltagesComputed;
 		}
 		public double GetTemperatureSurface() {
 			int instrumentHandle = instHandle;
@@ -1714,7 +1714,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 		private static string ExecuteFmtCommand(int handle, byte[] command) {
 			int length = 0;
 			uint result;
-			StringBuilder ReceiveData = new StringBuilder(USB_MAXRES);
+			StringBuilder receiveData = new StringBuilder(USB_MAXRES);
 
 			int execTimes = 0;
 
@@ -1725,7 +1725,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 						// Retried up to 50 times until the call succeeds with a non-empty reply;
 						// each attempt reuses the same receive buffer, so output from a failed
 						// attempt can remain in it.
-						result = NativeMethods.sicUSBFmtCommand(handle, fmtStrPtr, command.Length, ReceiveData, USB_MAXRES, ref length);
+						result = NativeMethods.sicUSBFmtCommand(handle, fmtStrPtr, command.Length, receiveData, USB_MAXRES, ref length);
 						if (result == 0 && length > 0)
 							break;
 					}
@@ -1756,7 +1756,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 				string description = GetDLLErrorDescription(result, length);
 				throw new LorvenexMacInstrumentException("Error during measurement: " + description);
 			}
-			return ReceiveData.ToString();
+			return receiveData.ToString();
 		}
 
 		/// <summary>
@@ -1768,7 +1768,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 			int length = 0;
 			int execTimes = 0;
 			uint result;
-			StringBuilder ReceiveData = new StringBuilder(USB_MAXRES);
+			StringBuilder receiveData = new StringBuilder(USB_MAXRES);
 
 			unsafe {
 				fixed (byte* fmtStrPtr = command) {
@@ -1776,7 +1776,7 @@ namespace BRAMENEX.LANTALIA.InstrumentDriver {
 						execTimes++;
 						// The reply is read into a buffer and then dropped; only the result code
 						// matters.
-						result = NativeMethods.sicUSBFmtCommand(handle, fmtStrPtr, command.Length, ReceiveData, USB_MAXRES, ref length);
+						result = NativeMethods.sicUSBFmtCommand(handle, fmtStrPtr, command.Length, receiveData, USB_MAXRES, ref length);
 					}
 					while (result != 0 && execTimes < 50);
 				}
