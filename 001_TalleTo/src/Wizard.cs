@@ -667,8 +667,8 @@ namespace TalleTo
 			// skips the lookup entirely.
 			if (automatchicdata.SerialNR <= minimumSupportedInstrumentSerialNumber)
 			{
-				var ri = Array.Find<string>(reCalibratedInstruments, s => s.Equals(automatchicdata.SerialNR.ToString()));
-				if (ri == null || ri.Length < 0)
+				var recalibrated = Array.Find<string>(reCalibratedInstruments, s => s.Equals(automatchicdata.SerialNR.ToString()));
+				if (recalibrated == null || recalibrated.Length < 0)
 				{
 					backgroundWorker.ReportProgress(5, "wizardNoUpdateRequired");
 					return;
@@ -910,7 +910,7 @@ namespace TalleTo
 
 		private void InitializeLanguage()
 		{
-			this.btnConnectDevices.Text = ResourceFiles.TalleTo.btnConnectDevicesText; ;
+			this.btnConnectDevices.Text = ResourceFiles.TalleTo.btnConnectDevicesText;
 			this.chkConfig.Text = ResourceFiles.TalleTo.chkConfigText;
 			this.chkFirmware.Text = ResourceFiles.TalleTo.chkFirmwareText;
 			this.chkLanguage.Text = ResourceFiles.TalleTo.chkLanguageText;
@@ -1208,8 +1208,8 @@ namespace TalleTo
 
 		private bool InitFirmwareDirectory()
 		{
-			var DirectoryPath = Path.Combine(Application.StartupPath, FIRMWAREDIR);
-			firmwareDir = new DirectoryInfo(DirectoryPath);
+			var directoryPath = Path.Combine(Application.StartupPath, FIRMWAREDIR);
+			firmwareDir = new DirectoryInfo(directoryPath);
 
 			// The firmware set counts as present only with exactly four files matching 0E0001*.
 			// Otherwise the version label is left unchanged.
@@ -1244,8 +1244,8 @@ namespace TalleTo
 
 		private bool InitLanguageFileDirectory()
 		{
-			var DirectoryPath = Path.Combine(Application.StartupPath, LANGUAGEDIR);
-			languageFilesDir = new DirectoryInfo(DirectoryPath);
+			var directoryPath = Path.Combine(Application.StartupPath, LANGUAGEDIR);
+			languageFilesDir = new DirectoryInfo(directoryPath);
 
 			return (languageFilesDir != null && languageFilesDir.Exists && (languageFilesDir.GetFiles(LANGUAGEFILEFILTER).Length >
 				  0));
